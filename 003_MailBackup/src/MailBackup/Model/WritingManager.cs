@@ -13,6 +13,7 @@ using TORTEZA.SysMessagingItems;
 using TORTEZA.MailExaminerCommon;
 using TORTEZA.Writer;
 using TORTEZA.Writer.SysWriterCommon;
+using CreateParams = TORTEZA.Writer.CreateParams;
 
 namespace MailBackup.Model
 {

@@ -13,7 +13,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Text;
 
-using MailBee.ImapMail;
 using Mbee = MailBee.Mime;
 using System.Threading;
 using System.Xml.Serialization;
