@@ -602,6 +602,7 @@ namespace MailBackup.Presenter
             catch (Exception p_Exception)
             {
                 MessageConst.m_ExceptionLogger.LogError("SysFrmLoginInfoPresenter", "CheckForAuthentication", p_Exception);
+                m_ObjLoginInfoView.ShowLoginError(Common.Common.MESSAGE_UNABLE_TO_CONNECT);
             }
             return l_LoginBool;
         }
@@ -723,7 +724,7 @@ namespace MailBackup.Presenter
                         replyString = System.Text.Encoding.ASCII.GetString(l_arrDataBytes, 0, bytesReceived);
                         PutContent.Append(replyString);
 
-                        if (replyString.Contains("$ OK Success\r\n") || (param.command.Equals("$ LIST \"\" \"*\"\r\n") && (replyString.Contains("$ OK LIST completed") || replyString.Contains("OK LIST completed\r\n"))))
+                        if (replyString.Contains("$ OK ") || (param.command.Equals("$ LIST \"\" \"*\"\r\n") && (replyString.Contains("$ OK LIST completed") || replyString.Contains("OK LIST completed\r\n"))))
                         {
                             break;
                         }
