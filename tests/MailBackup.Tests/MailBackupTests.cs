@@ -1,0 +1,121 @@
+using System;
+using System.Data.SQLite;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Windows.Forms;
+using MailBackup.Common;
+using MailBackup.Model;
+using MailBackup.View;
+using SYSLocalLibrary;
+using Xunit;
+
+namespace MailBackup.Tests
+{
+    public class MailBackupTests
+    {
+        const string User = "user@gmail.com", Password = "secret";
+
+        // Opens the main window with the login view, as Program.Main does.
+        static Navigator Start()
+        {
+            Navigator l_objNavigator = new Navigator();
+            l_objNavigator.NavigateToView(ViewNames.SysFrmLoginInfo, new Manager());
+            l_objNavigator.m_MainForm.Show();
+            Application.DoEvents();
+            return l_objNavigator;
+        }
+
+        static T View<T>(Navigator p_objNavigator) where T : Control
+        {
+            return p_objNavigator.m_MainForm.Controls[0] as T;
+        }
+
+        static string Login(Navigator p_objNavigator, string p_strUser, string p_strPassword, bool p_bRemember = false)
+        {
+            SysFrmLoginInfo l_objView = View<SysFrmLoginInfo>(p_objNavigator);
+            l_objView.cmbUserName.Text = p_strUser;
+            l_objView.txtPassword.Text = p_strPassword;
+            l_objView.ckbRememberCredential.Checked = p_bRemember;
+            l_objView.btnLogin.PerformClick();
+            return l_objView.lblInvalidCredentials.Text;
+        }
+
+        static void Sql(string p_strQuery)
+        {
+            SqlLiteDataBase l_objDataBase = SqlLiteDataBase.GetInstance();
+            l_objDataBase.ExecuteQuery(l_objDataBase.m_CreateHistoryTable, l_objDataBase.m_oSQLiteConnection);
+            l_objDataBase.ExecuteQuery(p_strQuery, l_objDataBase.m_oSQLiteConnection);
+        }
+
+        [Fact]
+        public void StartShowsLoginViewWithResourceTexts()
+        {
+            Gui.Run(() =>
+            {
+                SysFrmLoginInfo l_objView = View<SysFrmLoginInfo>(Start());
+                Assert.Equal("Login to your Gmail account", l_objView.Lbl_LoginHeaderText);
+                Assert.Equal("User name:", l_objView.Lbl_UserNameText);
+                Assert.True(l_objView.labelX_EN.Visible);
+            });
+        }
+
+        [Fact]
+        public void LanguageChangeRelabelsAndIsKept()
+        {
+            Gui.Run(() =>
+            {
+                SysFrmLoginInfo l_objView = View<SysFrmLoginInfo>(Start());
+                try
+                {
+                    l_objView.cmbLanguage.SelectedItem = "Deutsch";
+                    Assert.Equal("Benutzername:", l_objView.Lbl_UserNameText);
+                    Assert.Contains("<add key=\"AppLanguage\" value=\"de-De\" />", File.ReadAllText(AppDomain.CurrentDomain.SetupInformation.ConfigurationFile));
+                }
+                finally
+                {
+                    l_objView.cmbLanguage.SelectedItem = "English";
+                }
+            });
+        }
+
+        [Fact]
+        public void LoginSucceedsAndEachErrorShowsItsMessage()
+        {
+            Gui.Run(() =>
+            {
+                Navigator l_objNavigator = Start();
+                Assert.Equal(Common.Common.MESSAGE_ENTER_CREDENTIALS, Login(l_objNavigator, "", ""));
+                Assert.Equal("Invalid user name.", Login(l_objNavigator, "us er@gmail.com", Password));
+                Assert.Equal(Common.Common.MESSAGE_NOT_SUPPORTED_DOMAIN, Login(l_objNavigator, "user@yahoo.com", Password));
+                Assert.Equal(Common.Common.MESSAGE_INVALID_CREDENTIALS, Login(l_objNavigator, User, "wrong"));
+                string l_strPort = AppSettings.PortNumber;
+                AppSettings.PortNumber = "1";
+                try { Assert.Equal(Common.Common.MESSAGE_UNABLE_TO_CONNECT, Login(l_objNavigator, User, Password)); }
+                finally { AppSettings.PortNumber = l_strPort; }
+                Stopwatch l_objWatch = Stopwatch.StartNew();
+                Assert.Equal("", Login(l_objNavigator, "user", Password));
+                Assert.True(l_objWatch.Elapsed.TotalSeconds < 10);
+                Assert.Null(View<SysFrmLoginInfo>(l_objNavigator));
+            });
+        }
+
+        [Fact]
+        public void RememberedCredentialsAreStoredEncryptedAndOffered()
+        {
+            Gui.Run(() =>
+            {
+                Login(Start(), User, Password, true);
+                using (SQLiteCommand l_objCommand = new SQLiteCommand("select Username || ' ' || Password from Login", SqlLiteDataBase.GetInstance().m_oSQLiteConnection))
+                {
+                    string l_strStored = (string)l_objCommand.ExecuteScalar();
+                    Assert.DoesNotContain(User, l_strStored);
+                    Assert.DoesNotContain(Password, l_strStored);
+                }
+                SysFrmLoginInfo l_objView = View<SysFrmLoginInfo>(Start());
+                Assert.Equal(User, l_objView.cmbUserName.Text);
+                Assert.Equal(Password, l_objView.txtPassword.Text);
+            });
+        }
+    }
+}
