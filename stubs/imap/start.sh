@@ -5,7 +5,9 @@
 set -e
 D=${IMAP_STUB_DIR:-/tmp/mailbackup-imap}
 HERE=$(cd "$(dirname "$0")" && pwd)
-[ -f "$D/run/master.pid" ] && kill "$(cat "$D/run/master.pid")" 2>/dev/null && sleep 1 || true
+up() { (exec 3<>/dev/tcp/127.0.0.1/9933) 2>/dev/null; }
+[ -f "$D/run/master.pid" ] && kill "$(cat "$D/run/master.pid")" 2>/dev/null || true
+for i in $(seq 50); do up || pgrep -x dovecot >/dev/null || break; sleep 0.2; done
 rm -rf "$D/home" "$D/run"
 mkdir -p "$D/run" "$D/home"
 chmod 755 "$D"
@@ -82,5 +84,5 @@ Plan for next year.
 M
 chown -R nobody:nogroup "$D/home"
 dovecot -c "$D/dovecot.conf" </dev/null >>"$D/dovecot.log" 2>&1
-for i in $(seq 50); do (exec 3<>/dev/tcp/127.0.0.1/9933) 2>/dev/null && exit 0; sleep 0.2; done
+for i in $(seq 50); do up && exit 0; sleep 0.2; done
 echo "dovecot did not start; see $D/dovecot.log" >&2; exit 1

@@ -117,5 +117,115 @@ namespace MailBackup.Tests
                 Assert.Equal(Password, l_objView.txtPassword.Text);
             });
         }
+
+        [Fact]
+        public void FoldersArriveAfterLogin()
+        {
+            Gui.Run(() =>
+            {
+                Navigator l_objNavigator = Start();
+                Login(l_objNavigator, User, Password);
+                Gui.WaitFor(() => l_objNavigator.m_ObjViewDTO.m_LstFolders.Count > 0);
+                Assert.Equal(new[] { "INBOX", "Work" }, l_objNavigator.m_ObjViewDTO.m_LstFolders.Select(f => f.m_folderPath).OrderBy(p => p));
+            });
+        }
+
+        [Fact]
+        public void LoginGoesToHistoryOnlyWhenUserHasRuns()
+        {
+            Gui.Run(() =>
+            {
+                Navigator l_objNavigator = Start();
+                Sql("delete from History");
+                Login(l_objNavigator, User, Password);
+                Assert.NotNull(View<SysFrmBackupOption>(l_objNavigator));
+                Sql("insert into History values('user@gmail.com','2026-01-01 10:00:00','EML','/tmp/old',3)");
+                l_objNavigator = Start();
+                Login(l_objNavigator, User, Password);
+                Assert.Equal("/tmp/old", View<SysFrmBackupHistory>(l_objNavigator).lvHistory.Items[0].SubItems[2].Text);
+            });
+        }
+
+        [Fact]
+        public void SingleUserGoogleAppsAuthenticatesBeforeLogin()
+        {
+            Gui.Run(() =>
+            {
+                Constants.ProductName = Product.SingleUserGoogleApps;
+                try
+                {
+                    Navigator l_objNavigator = Start();
+                    Assert.Equal(Common.Common.MESSAGE_INVALID_CREDENTIALS, Login(l_objNavigator, User, "wrong"));
+                    Assert.Equal("", Login(l_objNavigator, User, Password));
+                    Assert.Null(View<SysFrmLoginInfo>(l_objNavigator));
+                }
+                finally
+                {
+                    Constants.ProductName = Product.GmailBackup;
+                }
+            });
+        }
+
+        // Logs in afresh with no history, runs a backup from the backup option view, returns the destination.
+        static string Backup(ExportType p_ExportType)
+        {
+            string l_strDest = Path.Combine(Path.GetTempPath(), "backup-" + Guid.NewGuid().ToString("N"));
+            Navigator l_objNavigator = Start();
+            Sql("delete from History");
+            Login(l_objNavigator, User, Password);
+            Assert.Equal("Backup finished: 5 mails.", RunBackup(l_objNavigator, p_ExportType, l_strDest));
+            return l_strDest;
+        }
+
+        static string RunBackup(Navigator p_objNavigator, ExportType p_ExportType, string p_strDest)
+        {
+            Gui.WaitFor(() => p_objNavigator.m_ObjViewDTO.m_LstFolders.Count > 0);
+            SysFrmBackupOption l_objView = View<SysFrmBackupOption>(p_objNavigator);
+            l_objView.cmbExportType.SelectedItem = p_ExportType;
+            l_objView.txtDestination.Text = p_strDest;
+            l_objView.btnStart.PerformClick();
+            Gui.WaitFor(() => l_objView.btnStart.Enabled, 60);
+            return l_objView.lblCount.Text;
+        }
+
+        [Fact]
+        public void EmlBackupWritesOneFilePerMail()
+        {
+            Gui.Run(() =>
+            {
+                string l_strDest = Backup(ExportType.EML);
+                Assert.Equal(4, Directory.GetFiles(Path.Combine(l_strDest, User, "INBOX"), "*.eml").Length);
+                Assert.Single(Directory.GetFiles(Path.Combine(l_strDest, User, "Work"), "*.eml"));
+            });
+        }
+
+        [Fact]
+        public void MsgBackupWritesOneMsgPerMailThroughWriterXml()
+        {
+            Gui.Run(() =>
+            {
+                string l_strDest = Backup(ExportType.MSG);
+                Assert.Equal(4, Directory.GetFiles(Path.Combine(l_strDest, User, "INBOX"), "*.msg").Length);
+                Assert.Single(Directory.GetFiles(Path.Combine(l_strDest, User, "Work"), "*.msg"));
+            });
+        }
+
+        [Fact]
+        public void RunIsRecordedAndResumedFromHistory()
+        {
+            Gui.Run(() =>
+            {
+                string l_strDest = Backup(ExportType.EML);
+                Navigator l_objNavigator = Start();
+                Login(l_objNavigator, User, Password);
+                SysFrmBackupHistory l_objHistory = View<SysFrmBackupHistory>(l_objNavigator);
+                ListViewItem l_objRun = l_objHistory.lvHistory.Items.Cast<ListViewItem>().Single();
+                Assert.Equal(new[] { "EML", l_strDest, "5" }, l_objRun.SubItems.Cast<ListViewItem.ListViewSubItem>().Skip(1).Select(p => p.Text));
+                l_objRun.Selected = true;
+                l_objHistory.btnResume.PerformClick();
+                Assert.Equal("Backup finished: 5 mails.", RunBackup(l_objNavigator, ExportType.EML, l_strDest));
+                Assert.Equal(4, Directory.GetFiles(Path.Combine(l_strDest, User, "INBOX"), "*.eml").Length);
+            });
+        }
     }
 }

@@ -10,7 +10,8 @@ namespace MailBackup.Common
 
     enum ViewNames { SysFrmLoginInfo, SysFrmBackupHistory, SysFrmBackupOption }
 
-    enum ExportType { PST, MBOX, EML, MSG, PAW }
+    // EML first: WritingManager only sets its export type for the writer plug-ins, so EML is its default.
+    enum ExportType { EML, PST, MBOX, MSG, PAW }
 
     static class Constants
     {
