@@ -1,8 +1,11 @@
 // Stand-in for Aspose.Email (a paid library, not used here): only the members MSGWriter calls.
-// EML files are read with MimeKit and MSG files written with MsgKit.
+// EML files are read with MimeKit and MSG files written with MsgKit. No served package writes Outlook's PST
+// format: PersonalStorage below keeps a .pst as a ZIP archive instead, not Outlook's format: a folder is an
+// entry "path/" and each message an entry "path/<n>.eml" holding the mail as EML.
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.IO.Compression;
 using MimeKit;
 
 namespace Aspose.Email
@@ -53,11 +56,13 @@ namespace Aspose.Email
         public List<LinkedResource> LinkedResources = new List<LinkedResource>();
         List<LinkedResource> m_Attachments = new List<LinkedResource>();
         DateTimeOffset m_SentOn;
+        internal byte[] m_Eml;
 
         public static MailMessage Load(string p_strPath, EmlLoadOptions p_objOptions)
         {
             MimeMessage l_objMime = MimeMessage.Load(p_strPath);
             MailMessage l_objMail = new MailMessage();
+            l_objMail.m_Eml = File.ReadAllBytes(p_strPath);
             l_objMail.Subject = l_objMime.Subject;
             l_objMail.Body = l_objMime.TextBody;
             l_objMail.HtmlBody = l_objMime.HtmlBody;
@@ -116,7 +121,64 @@ namespace Aspose.Email
 
 namespace Aspose.Email.Mapi
 {
+    public class MapiMessage
+    {
+        internal byte[] m_Eml;
+
+        public static MapiMessage FromMailMessage(MailMessage p_objMail)
+        {
+            return new MapiMessage { m_Eml = p_objMail.m_Eml };
+        }
+    }
+
     // Only declared by MSGWriter, never used.
-    public class MapiMessage { }
     public class MapiProperty { }
+}
+
+namespace Aspose.Email.Storage.Pst
+{
+    public enum FileFormatVersion { Unicode }
+
+    public class PersonalStorage : IDisposable
+    {
+        internal ZipArchive m_Archive;
+
+        public static PersonalStorage Create(string p_strPath, FileFormatVersion p_Version)
+        {
+            File.Delete(p_strPath);
+            return FromFile(p_strPath);
+        }
+
+        public static PersonalStorage FromFile(string p_strPath)
+        {
+            return new PersonalStorage { m_Archive = new ZipArchive(new FileStream(p_strPath, FileMode.OpenOrCreate), ZipArchiveMode.Update) };
+        }
+
+        public FolderInfo RootFolder { get { return new FolderInfo { m_Storage = this, m_strPath = string.Empty }; } }
+
+        public void Dispose() { m_Archive.Dispose(); }
+    }
+
+    public class FolderInfo
+    {
+        internal PersonalStorage m_Storage;
+        internal string m_strPath;
+
+        public FolderInfo GetSubFolder(string p_strName)
+        {
+            return m_Storage.m_Archive.GetEntry(m_strPath + p_strName + "/") == null ? null : new FolderInfo { m_Storage = m_Storage, m_strPath = m_strPath + p_strName + "/" };
+        }
+
+        public FolderInfo AddSubFolder(string p_strName)
+        {
+            m_Storage.m_Archive.CreateEntry(m_strPath + p_strName + "/");
+            return GetSubFolder(p_strName);
+        }
+
+        public void AddMessage(Aspose.Email.Mapi.MapiMessage p_objMessage)
+        {
+            using (Stream l_objStream = m_Storage.m_Archive.CreateEntry(m_strPath + m_Storage.m_Archive.Entries.Count + ".eml").Open())
+                l_objStream.Write(p_objMessage.m_Eml, 0, p_objMessage.m_Eml.Length);
+        }
+    }
 }

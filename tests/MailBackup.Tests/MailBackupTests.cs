@@ -2,11 +2,13 @@ using System;
 using System.Data.SQLite;
 using System.Diagnostics;
 using System.IO;
+using System.IO.Compression;
 using System.Linq;
 using System.Windows.Forms;
 using MailBackup.Common;
 using MailBackup.Model;
 using MailBackup.View;
+using MimeKit;
 using SYSLocalLibrary;
 using Xunit;
 
@@ -225,6 +227,37 @@ namespace MailBackup.Tests
                 l_objHistory.btnResume.PerformClick();
                 Assert.Equal("Backup finished: 5 mails.", RunBackup(l_objNavigator, ExportType.EML, l_strDest));
                 Assert.Equal(4, Directory.GetFiles(Path.Combine(l_strDest, User, "INBOX"), "*.eml").Length);
+            });
+        }
+
+        [Fact]
+        public void MboxBackupIsReadBackPerFolder()
+        {
+            Gui.Run(() =>
+            {
+                string l_strMboxPath = Path.Combine(Backup(ExportType.MBOX), User, User + ".mbox");
+                Assert.Equal(new[] { "HTML news", "Invoice: December", "Weekly report", "Weekly report" }, ReadMbox(Path.Combine(l_strMboxPath, "INBOX.mbox")));
+                Assert.Equal(new[] { "Project plan" }, ReadMbox(Path.Combine(l_strMboxPath, "Work.mbox")));
+            });
+        }
+
+        static string[] ReadMbox(string p_strPath)
+        {
+            using (FileStream l_objStream = File.OpenRead(p_strPath))
+            {
+                MimeParser l_objParser = new MimeParser(l_objStream, MimeFormat.Mbox);
+                return Enumerable.Range(0, 10).TakeWhile(i => !l_objParser.IsEndOfStream).Select(i => l_objParser.ParseMessage().Subject).OrderBy(p => p).ToArray();
+            }
+        }
+
+        [Fact]
+        public void PstAndPawBackupsHoldFoldersAndMails()
+        {
+            Gui.Run(() =>
+            {
+                foreach (ExportType l_ExportType in new[] { ExportType.PST, ExportType.PAW })
+                    using (ZipArchive l_objPst = new ZipArchive(File.OpenRead(Path.Combine(Backup(l_ExportType), User, User + ".pst"))))
+                        Assert.Equal(new[] { "INBOX/", "INBOX/.eml", "INBOX/.eml", "INBOX/.eml", "INBOX/.eml", "Work/", "Work/.eml" }, l_objPst.Entries.Select(e => System.Text.RegularExpressions.Regex.Replace(e.FullName, "[0-9]", "")).OrderBy(p => p, StringComparer.Ordinal));
             });
         }
     }
