@@ -19,7 +19,7 @@ namespace MailBackup
             ChangeMainFormResources();
         }
 
-        internal Control NavigateToView(ViewNames p_ViewName, Manager p_ObjManager)
+        internal void NavigateToView(ViewNames p_ViewName, Manager p_ObjManager)
         {
             Control l_objView = null;
             switch (p_ViewName)
@@ -37,7 +37,6 @@ namespace MailBackup
             l_objView.Dock = DockStyle.Fill;
             m_MainForm.Controls.Clear();
             m_MainForm.Controls.Add(l_objView);
-            return l_objView;
         }
 
         internal void ChangeMainFormResources()
