@@ -12,7 +12,7 @@ namespace MailBackup.View
         internal ComboBox cmbExportType = new ComboBox();
         internal TextBox txtDestination = new TextBox();
         internal Button btnBrowse = new Button(), btnStart = new Button();
-        internal Label lblCount = new Label();
+        internal Label lblCount = new Label(), lblInfo = new Label();
         internal BackgroundWorker m_objBackupWorker = new BackgroundWorker();
 
         internal SysFrmBackupOption(Navigator p_ObjNavigator, Manager p_ObjManager, ViewDTO p_ObjViewDTO)
@@ -28,6 +28,7 @@ namespace MailBackup.View
             btnStart.SetBounds(20, 90, 120, 28);
             btnStart.Text = "Start";
             lblCount.SetBounds(20, 130, 560, 40);
+            lblInfo.SetBounds(20, 175, 560, 120);
             if (null != p_ObjViewDTO.m_ObjResumeRecord)
             {
                 cmbExportType.SelectedItem = Enum.Parse(typeof(ExportType), p_ObjViewDTO.m_ObjResumeRecord.m_strExportType);
@@ -40,6 +41,8 @@ namespace MailBackup.View
                         txtDestination.Text = l_objDialog.SelectedPath;
             };
             p_ObjManager.OnItemFound += delegate (object p_Count) { BeginInvoke((MethodInvoker)delegate { lblCount.Text = "Mails backed up: " + p_Count; }); };
+            p_ObjManager.OnDriveFull += delegate { BeginInvoke((MethodInvoker)delegate { lblInfo.Text = "Backup stopped: the destination drive is full."; }); };
+            p_ObjManager.OnFileNameChanged += delegate (TORTEZA.Writer.ExportFileInfo p_objInfo) { BeginInvoke((MethodInvoker)delegate { lblInfo.Text += p_objInfo.OriginalFileName + " saved as " + p_objInfo.ChangedFileName + "\r\n"; }); };
             m_objBackupWorker.DoWork += delegate (object sender, DoWorkEventArgs e) { e.Result = p_ObjManager.StartBackup(p_ObjViewDTO, (ExportType)e.Argument, txtDestination.Text); };
             m_objBackupWorker.RunWorkerCompleted += delegate (object sender, RunWorkerCompletedEventArgs e)
             {
@@ -53,7 +56,7 @@ namespace MailBackup.View
                 btnStart.Enabled = false;
                 m_objBackupWorker.RunWorkerAsync(cmbExportType.SelectedItem);
             };
-            Controls.AddRange(new Control[] { cmbExportType, txtDestination, btnBrowse, btnStart, lblCount });
+            Controls.AddRange(new Control[] { cmbExportType, txtDestination, btnBrowse, btnStart, lblCount, lblInfo });
         }
     }
 }
