@@ -15,8 +15,9 @@ export MONO_IOMAP=all
 gui() { if [ -n "$DISPLAY" ]; then "$@"; else xvfb-run -a "$@"; fi; }
 case "${1:-test}" in
   test)
-    cp ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/* bin/
-    xvfb-run -a mono bin/xunit.console.exe bin/MailBackup.Tests.dll -noshadow -parallel none ;;
+    # the runner starts from a folder of its own, where the tests keep their database
+    T=$(mktemp -d) && cp ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/* "$T"/
+    xvfb-run -a mono "$T"/xunit.console.exe bin/MailBackup.Tests.dll -noshadow -parallel none ;;
   mailbackup) cd bin && gui mono MailBackup.exe ;;
   license) cd bin && gui mono LicenseModuleExample.exe ;;
 esac

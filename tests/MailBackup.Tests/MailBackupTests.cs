@@ -186,7 +186,8 @@ namespace MailBackup.Tests
             l_objView.cmbExportType.SelectedItem = p_ExportType;
             l_objView.txtDestination.Text = p_strDest;
             l_objView.btnStart.PerformClick();
-            Gui.WaitFor(() => l_objView.btnStart.Enabled, 60);
+            // a full drive's alert is answered No
+            Gui.WaitFor(() => { foreach (Form l_objAlert in Application.OpenForms.Cast<Form>().Where(f => f.Modal).ToArray()) l_objAlert.DialogResult = DialogResult.No; return l_objView.btnStart.Enabled; }, 60);
             return l_objView.lblCount.Text;
         }
 
@@ -213,20 +214,36 @@ namespace MailBackup.Tests
         }
 
         [Fact]
-        public void RunIsRecordedAndResumedFromHistory()
+        public void RunStoppedOnFullDriveIsRecordedAndResumedFromHistory()
         {
             Gui.Run(() =>
             {
-                string l_strDest = Backup(ExportType.EML);
-                Navigator l_objNavigator = Start();
-                Login(l_objNavigator, User, Password);
-                SysFrmBackupHistory l_objHistory = View<SysFrmBackupHistory>(l_objNavigator);
-                ListViewItem l_objRun = l_objHistory.lvHistory.Items.Cast<ListViewItem>().Single();
-                Assert.Equal(new[] { "EML", l_strDest, "5" }, l_objRun.SubItems.Cast<ListViewItem.ListViewSubItem>().Skip(1).Select(p => p.Text));
-                l_objRun.Selected = true;
-                l_objHistory.btnResume.PerformClick();
-                Assert.Equal("Backup finished: 5 mails.", RunBackup(l_objNavigator, ExportType.EML, l_strDest));
-                Assert.Equal(4, Directory.GetFiles(Path.Combine(l_strDest, User, "INBOX"), "*.eml").Length);
+                // a drive with room left for two mails (tmpfs counts 4 KB pages)
+                string l_strDest = Path.Combine(Path.GetTempPath(), "full-" + Guid.NewGuid().ToString("N")), l_strFiller = Path.Combine(l_strDest, "filler");
+                Directory.CreateDirectory(l_strDest);
+                Process.Start("mount", "-t tmpfs -o size=64k tmpfs " + l_strDest).WaitForExit();
+                try
+                {
+                    File.WriteAllBytes(l_strFiller, new byte[56 * 1024]);
+                    Navigator l_objNavigator = Start();
+                    Sql("delete from History");
+                    Login(l_objNavigator, User, Password);
+                    Assert.Equal("Backup stopped: 2 mails.", RunBackup(l_objNavigator, ExportType.EML, l_strDest));
+                    File.Delete(l_strFiller);
+                    l_objNavigator = Start();
+                    Login(l_objNavigator, User, Password);
+                    SysFrmBackupHistory l_objHistory = View<SysFrmBackupHistory>(l_objNavigator);
+                    ListViewItem l_objRun = l_objHistory.lvHistory.Items.Cast<ListViewItem>().Single();
+                    Assert.Equal(new[] { "EML", l_strDest, "2" }, l_objRun.SubItems.Cast<ListViewItem.ListViewSubItem>().Skip(1).Select(p => p.Text));
+                    l_objRun.Selected = true;
+                    l_objHistory.btnResume.PerformClick();
+                    Assert.Equal("Backup finished: 5 mails.", RunBackup(l_objNavigator, ExportType.EML, l_strDest));
+                    Assert.Equal(new[] { "HTML news", "Invoice: December", "Project plan", "Weekly report", "Weekly report" }, Directory.GetFiles(Path.Combine(l_strDest, User), "*.eml", SearchOption.AllDirectories).Select(p => MimeMessage.Load(p).Subject).OrderBy(p => p));
+                }
+                finally
+                {
+                    Process.Start("umount", "-l " + l_strDest).WaitForExit();
+                }
             });
         }
 

@@ -1,4 +1,5 @@
 using System.Drawing;
+using System.Linq;
 using System.Windows.Forms;
 using MailBackup.Common;
 using MailBackup.Model;
@@ -35,6 +36,9 @@ namespace MailBackup
                     break;
             }
             l_objView.Dock = DockStyle.Fill;
+            // the view left behind takes no more input
+            foreach (Control l_objOldView in m_MainForm.Controls.Cast<Control>().ToArray())
+                l_objOldView.Dispose();
             m_MainForm.Controls.Clear();
             m_MainForm.Controls.Add(l_objView);
         }

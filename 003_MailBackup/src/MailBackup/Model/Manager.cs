@@ -46,6 +46,7 @@ namespace MailBackup.Model
             string l_strDestPathWithUser = p_strDestPath.TrimEnd('\\') + "\\" + l_strUserName;
             History l_objResume = p_ObjViewDTO.m_ObjResumeRecord;
             int l_nSkip = null == l_objResume ? 0 : l_objResume.m_nMailCount;
+            Constants.StopExportOnDriveFull = false;
             Directory.CreateDirectory(l_strDestPathWithUser);
             WritingManager l_objWritingManager = new WritingManager(p_ObjViewDTO.m_LstFolders, l_nSkip);
             l_objWritingManager.m_isResume = null != l_objResume;
@@ -57,13 +58,13 @@ namespace MailBackup.Model
             string l_strTempPath = Path.GetDirectoryName(typeof(WritingManager).Assembly.Location) + "\\Temp\\";
             using (ImapClient l_objClient = Connect(p_ObjViewDTO))
             {
-                foreach (Folder l_objFolder in p_ObjViewDTO.m_LstFolders)
+                foreach (Folder l_objFolder in p_ObjViewDTO.m_LstFolders.TakeWhile(p => !Constants.StopExportOnDriveFull))
                 {
                     IMailFolder l_objImapFolder = l_objClient.GetFolder(l_objFolder.m_objFolderID.m_strFolderID);
                     l_objImapFolder.Open(FolderAccess.ReadOnly);
                     if (p_ExportType != ExportType.EML)
                         l_objWritingManager.AddFolder(l_objFolder);
-                    for (int l_nIndex = 0; l_nIndex < l_objImapFolder.Count; l_nIndex++)
+                    for (int l_nIndex = 0; l_nIndex < l_objImapFolder.Count && !Constants.StopExportOnDriveFull; l_nIndex++)
                     {
                         if (l_nSkip-- > 0)
                             continue;

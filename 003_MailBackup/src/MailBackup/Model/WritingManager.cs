@@ -875,8 +875,10 @@ namespace MailBackup.Model
                         catch (Exception exp)
                         {
                             en = exp;
-                            if (en.Message.Contains("There is not enough space on the disk"))
+                            if (en.Message.Contains("There is not enough space on the disk") || en.Message.Contains("No space left on device") || en.Message.Contains("Disk full"))
                             {
+                                // Mono's move to another drive leaves the part it copied behind
+                                File.Delete(strDestPath);
                                 f_objWriter_OnExportDriveFull();
                             }
                         }

@@ -47,7 +47,7 @@ namespace MailBackup.View
             m_objBackupWorker.RunWorkerCompleted += delegate (object sender, RunWorkerCompletedEventArgs e)
             {
                 btnStart.Enabled = true;
-                lblCount.Text = e.Error == null ? "Backup finished: " + e.Result + " mails." : "Backup failed: " + e.Error.Message;
+                lblCount.Text = e.Error == null ? (Constants.StopExportOnDriveFull ? "Backup stopped: " : "Backup finished: ") + e.Result + " mails." : "Backup failed: " + e.Error.Message;
             };
             btnStart.Click += delegate
             {

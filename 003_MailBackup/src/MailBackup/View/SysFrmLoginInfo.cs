@@ -59,7 +59,7 @@ namespace MailBackup.View
             cmbLanguage.Items.AddRange(m_Languages);
             Controls.AddRange(new Control[] { lblHeader, l_pnlSecurity, label1, lblUserName, cmbUserName, lblPassword, txtPassword, ckbRememberCredential, btnLogin, lblInvalidCredentials, lblSingleUser, lblSelectLanguage, cmbLanguage });
             m_ObjPresenter = new SysFrmLoginInfoPresenter(p_ObjNavigator, p_ObjManager, this, p_ObjViewDTO);
-            m_ObjPresenter.OnFolderList += delegate (System.Collections.Hashtable p_HTFolders) { m_ObjViewDTO.m_LstFolders = p_HTFolders.Values.Cast<Folder>().ToList(); };
+            m_ObjPresenter.OnFolderList += delegate (System.Collections.Hashtable p_HTFolders) { m_ObjViewDTO.m_LstFolders = p_HTFolders.Values.Cast<Folder>().OrderBy(p => p.m_objFolderID.m_strFolderID, StringComparer.Ordinal).ToList(); };
             Load += new EventHandler(SysFrmLoginInfo_Load);
             btnLogin.Click += new EventHandler(btnLogin_Click);
         }
