@@ -238,7 +238,11 @@ namespace MailBackup.Tests
                     l_objRun.Selected = true;
                     l_objHistory.btnResume.PerformClick();
                     Assert.Equal("Backup finished: 5 mails.", RunBackup(l_objNavigator, ExportType.EML, l_strDest));
-                    Assert.Equal(new[] { "HTML news", "Invoice: December", "Project plan", "Weekly report", "Weekly report" }, Directory.GetFiles(Path.Combine(l_strDest, User), "*.eml", SearchOption.AllDirectories).Select(p => MimeMessage.Load(p).Subject).OrderBy(p => p));
+                    // the next Start on the same view is a new backup of every mail
+                    string l_strSecond = Path.Combine(Path.GetTempPath(), "second-" + Guid.NewGuid().ToString("N"));
+                    Assert.Equal("Backup finished: 5 mails.", RunBackup(l_objNavigator, ExportType.EML, l_strSecond));
+                    foreach (string l_strFolder in new[] { l_strDest, l_strSecond })
+                        Assert.Equal(new[] { "HTML news", "Invoice: December", "Project plan", "Weekly report", "Weekly report" }, Directory.GetFiles(Path.Combine(l_strFolder, User), "*.eml", SearchOption.AllDirectories).Select(p => MimeMessage.Load(p).Subject).OrderBy(p => p));
                 }
                 finally
                 {

@@ -45,6 +45,7 @@ namespace MailBackup.Model
             string l_strUserName = p_ObjViewDTO.m_ObjSysFrmLoginInfoDTO.m_strUserName;
             string l_strDestPathWithUser = p_strDestPath.TrimEnd('\\') + "\\" + l_strUserName;
             History l_objResume = p_ObjViewDTO.m_ObjResumeRecord;
+            p_ObjViewDTO.m_ObjResumeRecord = null;
             int l_nSkip = null == l_objResume ? 0 : l_objResume.m_nMailCount;
             Constants.StopExportOnDriveFull = false;
             Directory.CreateDirectory(l_strDestPathWithUser);
