@@ -101,6 +101,7 @@ namespace Aspose.Email
                 foreach (MailAddress l_objTo in To) l_objMsg.Recipients.AddTo(l_objTo.Address, l_objTo.DisplayName);
                 foreach (MailAddress l_objCc in CC) l_objMsg.Recipients.AddCc(l_objCc.Address, l_objCc.DisplayName);
                 foreach (MailAddress l_objBcc in Bcc) l_objMsg.Recipients.AddBcc(l_objBcc.Address, l_objBcc.DisplayName);
+                foreach (MailAddress l_objReplyTo in ReplyToList) l_objMsg.ReplyToRecipients.AddTo(l_objReplyTo.Address, l_objReplyTo.DisplayName);
                 if (IsBodyHtml)
                     l_objMsg.BodyHtml = HtmlBody;
                 else

@@ -46,7 +46,9 @@ namespace MailBackup.Tests
         public void WritesOneMsgPerMailWithItsContent()
         {
             IWriter l_objWriter = NewWriter();
-            Assert.True(l_objWriter.AddItem(new Folder(), Params(NewMail("Plain", false), m_strDir)));
+            Mail l_objMail = NewMail("Plain", false);
+            l_objMail.TransportMessageHeader = "Subject: Plain\r\nIn-Reply-To: <1@example.com>\r\nReply-To: Dave <dave@example.com>";
+            Assert.True(l_objWriter.AddItem(new Folder(), Params(l_objMail, m_strDir)));
             Assert.True(l_objWriter.AddItem(new Folder(), Params(NewMail("Html", true), m_strDir)));
             using (Storage.Message l_objPlain = new Storage.Message(Path.Combine(m_strDir, "Plain.msg")))
             using (Storage.Message l_objHtml = new Storage.Message(Path.Combine(m_strDir, "Html.msg")))
@@ -55,6 +57,7 @@ namespace MailBackup.Tests
                 Assert.Equal("alice@example.com", l_objPlain.Sender.Email);
                 Assert.Equal(new[] { "bob@example.com", "carol@example.com" }, l_objPlain.Recipients.Select(r => r.Email));
                 Assert.Contains("Hello", l_objPlain.BodyText);
+                Assert.Equal("dave@example.com", l_objPlain.GetMapiProperty("0050"));
                 Assert.Contains("<p>Hello</p>", l_objHtml.BodyHtml);
                 Assert.Equal("note.txt", l_objHtml.Attachments.OfType<Storage.Attachment>().Single().FileName);
             }

@@ -4,10 +4,18 @@ using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
+using System.Net;
+using System.Net.Security;
+using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using MailBackup.Common;
 using MailBackup.Model;
 using MailBackup.View;
+using TORTEZA.SysMessagingItems;
 using MimeKit;
 using SYSLocalLibrary;
 using Xunit;
@@ -95,6 +103,28 @@ namespace MailBackup.Tests
                 AppSettings.PortNumber = "1";
                 try { Assert.Equal(Common.Common.MESSAGE_UNABLE_TO_CONNECT, Login(l_objNavigator, User, Password)); }
                 finally { AppSettings.PortNumber = l_strPort; }
+                // a server that closes the connection after the greeting
+                string l_strPfx = Path.GetTempFileName();
+                Process.Start("openssl", "pkcs12 -export -keypbe PBE-SHA1-3DES -certpbe PBE-SHA1-3DES -macalg sha1 -passout pass: -in /tmp/mailbackup-imap/server.crt -inkey /tmp/mailbackup-imap/server.key -out " + l_strPfx).WaitForExit();
+                TcpListener l_objListener = new TcpListener(IPAddress.Loopback, 0);
+                l_objListener.Start();
+                ThreadPool.QueueUserWorkItem(delegate
+                {
+                    using (SslStream l_objServer = new SslStream(l_objListener.AcceptTcpClient().GetStream()))
+                    {
+                        l_objServer.AuthenticateAsServer(new X509Certificate2(l_strPfx, ""));
+                        l_objServer.Write(System.Text.Encoding.ASCII.GetBytes("* OK ready\r\n"));
+                        l_objServer.Read(new byte[1024], 0, 1024);
+                    }
+                });
+                AppSettings.PortNumber = ((IPEndPoint)l_objListener.LocalEndpoint).Port.ToString();
+                try
+                {
+                    object l_objWorker = null;
+                    Task<bool> l_Login = Task.Run(() => View<SysFrmLoginInfo>(l_objNavigator).m_ObjPresenter.ValidateUser(User, Password, false, ref l_objWorker));
+                    Assert.True(l_Login.Wait(20000) && !l_Login.Result);
+                }
+                finally { AppSettings.PortNumber = l_strPort; l_objListener.Stop(); }
                 Stopwatch l_objWatch = Stopwatch.StartNew();
                 Assert.Equal("", Login(l_objNavigator, "user", Password));
                 Assert.True(l_objWatch.Elapsed.TotalSeconds < 10);
@@ -113,6 +143,10 @@ namespace MailBackup.Tests
                     string l_strStored = (string)l_objCommand.ExecuteScalar();
                     Assert.DoesNotContain(User, l_strStored);
                     Assert.DoesNotContain(Password, l_strStored);
+                    // no pass phrase written in the code opens it
+                    string l_strRead = null;
+                    try { l_strRead = StringCipher.Decrypt(l_strStored.Split(' ')[0], "Password"); } catch (CryptographicException) { }
+                    Assert.NotEqual(User, l_strRead);
                 }
                 SysFrmLoginInfo l_objView = View<SysFrmLoginInfo>(Start());
                 Assert.Equal(User, l_objView.cmbUserName.Text);
@@ -169,9 +203,9 @@ namespace MailBackup.Tests
         }
 
         // Logs in afresh with no history, runs a backup from the backup option view, returns the destination.
-        static string Backup(ExportType p_ExportType)
+        static string Backup(ExportType p_ExportType, string p_strDest = null)
         {
-            string l_strDest = Path.Combine(Path.GetTempPath(), "backup-" + Guid.NewGuid().ToString("N"));
+            string l_strDest = p_strDest ?? Path.Combine(Path.GetTempPath(), "backup-" + Guid.NewGuid().ToString("N"));
             Navigator l_objNavigator = Start();
             Sql("delete from History");
             Login(l_objNavigator, User, Password);
@@ -199,6 +233,9 @@ namespace MailBackup.Tests
                 string l_strDest = Backup(ExportType.EML);
                 Assert.Equal(4, Directory.GetFiles(Path.Combine(l_strDest, User, "INBOX"), "*.eml").Length);
                 Assert.Single(Directory.GetFiles(Path.Combine(l_strDest, User, "Work"), "*.eml"));
+                // folder paths of 232 and 240 characters: the names are cut, or the mails go up to the destination
+                foreach (int l_nLength in new[] { 232, 240 })
+                    Assert.Equal(m_Subjects, Subjects(Backup(ExportType.EML, Path.GetTempPath() + Guid.NewGuid().ToString("N").PadRight(l_nLength - Path.GetTempPath().Length - User.Length - 1, 'l'))));
             });
         }
 
@@ -242,13 +279,23 @@ namespace MailBackup.Tests
                     string l_strSecond = Path.Combine(Path.GetTempPath(), "second-" + Guid.NewGuid().ToString("N"));
                     Assert.Equal("Backup finished: 5 mails.", RunBackup(l_objNavigator, ExportType.EML, l_strSecond));
                     foreach (string l_strFolder in new[] { l_strDest, l_strSecond })
-                        Assert.Equal(new[] { "HTML news", "Invoice: December", "Project plan", "Weekly report", "Weekly report" }, Directory.GetFiles(Path.Combine(l_strFolder, User), "*.eml", SearchOption.AllDirectories).Select(p => MimeMessage.Load(p).Subject).OrderBy(p => p));
+                        Assert.Equal(m_Subjects, Subjects(l_strFolder));
+                    // a destination that can't be written: each mail fails once and the run ends
+                    Process.Start("mount", "-o remount,ro " + l_strDest).WaitForExit();
+                    Assert.Equal("Backup finished: 0 mails.", RunBackup(l_objNavigator, ExportType.EML, l_strDest));
                 }
                 finally
                 {
                     Process.Start("umount", "-l " + l_strDest).WaitForExit();
                 }
             });
+        }
+
+        static readonly string[] m_Subjects = { "HTML news", "Invoice: December", "Project plan", "Weekly report", "Weekly report" };
+
+        static string[] Subjects(string p_strDest)
+        {
+            return Directory.GetFiles(Path.Combine(p_strDest, User), "*.eml", SearchOption.AllDirectories).Select(p => MimeMessage.Load(p).Subject).OrderBy(p => p).ToArray();
         }
 
         [Fact]
@@ -279,6 +326,16 @@ namespace MailBackup.Tests
                 foreach (ExportType l_ExportType in new[] { ExportType.PST, ExportType.PAW })
                     using (ZipArchive l_objPst = new ZipArchive(File.OpenRead(Path.Combine(Backup(l_ExportType), User, User + ".pst"))))
                         Assert.Equal(new[] { "INBOX/", "INBOX/.eml", "INBOX/.eml", "INBOX/.eml", "INBOX/.eml", "Work/", "Work/.eml" }, l_objPst.Entries.Select(e => System.Text.RegularExpressions.Regex.Replace(e.FullName, "[0-9]", "")).OrderBy(p => p, StringComparer.Ordinal));
+                // a folder gone from the server since login fails the run; what was written is kept
+                string l_strDest = Path.Combine(Path.GetTempPath(), "gone-" + Guid.NewGuid().ToString("N"));
+                Navigator l_objNavigator = Start();
+                Sql("delete from History");
+                Login(l_objNavigator, User, Password);
+                Gui.WaitFor(() => l_objNavigator.m_ObjViewDTO.m_LstFolders.Count > 0);
+                l_objNavigator.m_ObjViewDTO.m_LstFolders.Add(new Folder { m_objFolderID = new FolderID { m_strFolderID = "Gone" }, m_folderPath = "Gone" });
+                Assert.StartsWith("Backup failed", RunBackup(l_objNavigator, ExportType.PST, l_strDest));
+                using (ZipArchive l_objPst = new ZipArchive(File.OpenRead(Path.Combine(l_strDest, User, User + ".pst"))))
+                    Assert.Equal(7, l_objPst.Entries.Count);
             });
         }
     }

@@ -46,13 +46,13 @@ namespace SYSLocalLibrary
 
         internal List<string> GetUserNames(string p_strQuery, SQLiteConnection p_objConnection)
         {
-            return ReadRows(p_strQuery, p_objConnection, r => StringCipher.Decrypt(r.GetString(0), "Password"));
+            return ReadRows(p_strQuery, p_objConnection, r => StringCipher.Unprotect(r.GetString(0)));
         }
 
         /// <summary>The remembered user name and password, decrypted.</summary>
         internal List<string> GetUserNamePass(string p_strQuery)
         {
-            return ReadRows(p_strQuery, m_oSQLiteConnection, r => new[] { StringCipher.Decrypt(r.GetString(0), "Password"), StringCipher.Decrypt(r.GetString(1), "Password") }).SelectMany(p => p).ToList();
+            return ReadRows(p_strQuery, m_oSQLiteConnection, r => new[] { StringCipher.Unprotect(r.GetString(0)), StringCipher.Unprotect(r.GetString(1)) }).SelectMany(p => p).ToList();
         }
 
         internal List<History> GetRecentHistory(string p_strQuery)
@@ -88,6 +88,17 @@ namespace SYSLocalLibrary
             byte[] l_Data = Convert.FromBase64String(p_strCipherText);
             using (Aes l_objAes = CreateAes(p_strPassPhrase, l_Data.Take(16).ToArray()))
                 return Encoding.UTF8.GetString(l_objAes.CreateDecryptor().TransformFinalBlock(l_Data, 16, l_Data.Length - 16));
+        }
+
+        /// <summary>Encrypts a remembered login with the current user's own key (DPAPI), which no one else can read.</summary>
+        internal static string Protect(string p_strPlainText)
+        {
+            return Convert.ToBase64String(ProtectedData.Protect(Encoding.UTF8.GetBytes(p_strPlainText), null, DataProtectionScope.CurrentUser));
+        }
+
+        internal static string Unprotect(string p_strCipherText)
+        {
+            return Encoding.UTF8.GetString(ProtectedData.Unprotect(Convert.FromBase64String(p_strCipherText), null, DataProtectionScope.CurrentUser));
         }
 
         static Aes CreateAes(string p_strPassPhrase, byte[] p_Salt)

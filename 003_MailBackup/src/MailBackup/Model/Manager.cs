@@ -57,27 +57,33 @@ namespace MailBackup.Model
             l_objWritingManager.IntializeWriter(l_strDestPathWithUser, p_ExportType, l_strUserName, p_strDestPath);
             l_objWritingManager.blDiskFullContinue = true;
             string l_strTempPath = Path.GetDirectoryName(typeof(WritingManager).Assembly.Location) + "\\Temp\\";
-            using (ImapClient l_objClient = Connect(p_ObjViewDTO))
+            try
             {
-                foreach (Folder l_objFolder in p_ObjViewDTO.m_LstFolders.TakeWhile(p => !Constants.StopExportOnDriveFull))
+                using (ImapClient l_objClient = Connect(p_ObjViewDTO))
                 {
-                    IMailFolder l_objImapFolder = l_objClient.GetFolder(l_objFolder.m_objFolderID.m_strFolderID);
-                    l_objImapFolder.Open(FolderAccess.ReadOnly);
-                    if (p_ExportType != ExportType.EML)
-                        l_objWritingManager.AddFolder(l_objFolder);
-                    for (int l_nIndex = 0; l_nIndex < l_objImapFolder.Count && !Constants.StopExportOnDriveFull; l_nIndex++)
+                    foreach (Folder l_objFolder in p_ObjViewDTO.m_LstFolders.TakeWhile(p => !Constants.StopExportOnDriveFull))
                     {
-                        if (l_nSkip-- > 0)
-                            continue;
-                        Mail l_objMail = ToMail(l_objImapFolder.GetMessage(l_nIndex), l_strTempPath + Guid.NewGuid() + ".eml");
-                        l_objMail.m_strFolderPath = l_strUserName + "\\" + l_objFolder.m_folderPath;
-                        l_objMail.m_objMailID.m_objFolderID = l_objFolder.m_objFolderID;
-                        l_objWritingManager.AddItem(l_objMail, l_strDestPathWithUser);
+                        IMailFolder l_objImapFolder = l_objClient.GetFolder(l_objFolder.m_objFolderID.m_strFolderID);
+                        l_objImapFolder.Open(FolderAccess.ReadOnly);
+                        if (p_ExportType != ExportType.EML)
+                            l_objWritingManager.AddFolder(l_objFolder);
+                        for (int l_nIndex = 0; l_nIndex < l_objImapFolder.Count && !Constants.StopExportOnDriveFull; l_nIndex++)
+                        {
+                            if (l_nSkip-- > 0)
+                                continue;
+                            Mail l_objMail = ToMail(l_objImapFolder.GetMessage(l_nIndex), l_strTempPath + Guid.NewGuid() + ".eml");
+                            l_objMail.m_strFolderPath = l_strUserName + "\\" + l_objFolder.m_folderPath;
+                            l_objMail.m_objMailID.m_objFolderID = l_objFolder.m_objFolderID;
+                            l_objWritingManager.AddItem(l_objMail, l_strDestPathWithUser);
+                        }
                     }
+                    l_objClient.Disconnect(true);
                 }
-                l_objClient.Disconnect(true);
             }
-            l_objWritingManager.ReleaseWriter();
+            finally
+            {
+                l_objWritingManager.ReleaseWriter();
+            }
             SaveHistory(p_ObjViewDTO.m_ObjCurrentRecord, l_strUserName, p_ExportType, p_strDestPath);
             return Constants.m_MailCount;
         }

@@ -821,7 +821,7 @@ namespace MailBackup.Model
                 {
                     if (strFileName.Length > strDestPath.Length - 248)
                     {
-                        strFileName = strFileName.Substring(0,strDestPath.Length - 240);
+                        strFileName = strFileName.Substring(0, strFileName.Length - (strDestPath.Length - 248));
                         strDestPath = p_strDestPath + "\\" + p_ObjMail.m_strFolderPath.Trim('\\') + "\\" + strFileName + ".eml";
                     }
                     else
@@ -830,14 +830,14 @@ namespace MailBackup.Model
                         {
                             OrigDestFileInfo = new ExportFileInfo();
                             OrigDestFileInfo.OriginalFileName = strDestPath;
-                            strDestPath = p_strDestPath;
+                            strDestPath = p_strDestPath + "\\" + strFileName + ".eml";
                             OrigDestFileInfo.ChangedFileName = strDestPath;
                             if (null != eFileNameChanged)
                                 eFileNameChanged(OrigDestFileInfo);
                         }
                         else
                         {
-                            strDestPath = p_strDestPath;
+                            strDestPath = p_strDestPath + "\\" + strFileName + ".eml";
                         }
                     }
                 }
@@ -881,6 +881,8 @@ namespace MailBackup.Model
                                 File.Delete(strDestPath);
                                 f_objWriter_OnExportDriveFull();
                             }
+                            else
+                                throw;
                         }
                     }
                 }

@@ -497,8 +497,8 @@ namespace MailBackup.Presenter
                         m_SqlLiteDataBase = SqlLiteDataBase.GetInstance();
                         m_SqlLiteDataBase.ExecuteQuery(m_SqlLiteDataBase.m_CreateLoginTable, m_SqlLiteDataBase.m_oSQLiteConnection);
                         m_SqlLiteDataBase.ExecuteQuery(m_SqlLiteDataBase.m_DeleteFromLogin, m_SqlLiteDataBase.m_oSQLiteConnection);
-                        string l_UserName = StringCipher.Encrypt(p_strUserName, "Password");
-                        string l_Password = StringCipher.Encrypt(p_strPassword, "Password");
+                        string l_UserName = StringCipher.Protect(p_strUserName);
+                        string l_Password = StringCipher.Protect(p_strPassword);
                         m_SqlLiteDataBase.ExecuteQuery("insert into Login(Username,Password) values('" + l_UserName.Replace("'", "''") + "','" + l_Password.Replace("'", "''") + "')", m_SqlLiteDataBase.m_oSQLiteConnection);
                     }
                 }
@@ -741,6 +741,10 @@ namespace MailBackup.Presenter
                         {
                             break;
                         }
+                    }
+                    else
+                    {
+                        break;
                     }
                     Array.Clear(l_arrDataBytes, 0, l_arrDataBytes.Length);
                 }

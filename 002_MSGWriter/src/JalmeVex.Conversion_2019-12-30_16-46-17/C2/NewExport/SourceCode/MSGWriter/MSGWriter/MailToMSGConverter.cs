@@ -147,10 +147,10 @@ namespace MSGWriter
                     if (eDriveFullInfo != null)
                         eDriveFullInfo();
                     System.Threading.Thread.Sleep(30000); // Sleep for 30 seconds, allow server or other drive to copy, so free space will be more.
-                    convertMailToMSG_2(ObjParams, out SavedFilePath, out FileNameChanged, out OriginalPath);
+                    Export = convertMailToMSG_2(ObjParams, out SavedFilePath, out FileNameChanged, out OriginalPath);
                     disrupted = false;
                 }
-                if (!disrupted) Export = RetryIfIOError(FilePath, (Mail)ObjParams.objGenericMsgItem, out SavedFilePath);
+                if (disrupted) Export = RetryIfIOError(FilePath, (Mail)ObjParams.objGenericMsgItem, out SavedFilePath);
             }
             catch (Exception Ex)
             {
@@ -395,7 +395,7 @@ namespace MSGWriter
                                 if (parts[i].ToLower().Contains(StringToMatch.ToLower()) && !parts[i].ToLower().Contains(StringToMatchInReplyto.ToLower()))
                                 {
                                     mailMsg.ReplyToList.Clear();
-                                    mailMsg.ReplyToList.Add(parts[i]);
+                                    mailMsg.ReplyToList.Add(parts[i].Substring(parts[i].IndexOf(':') + 1));
                                 }
                             }
                         }
