@@ -74,7 +74,7 @@ namespace MSGWriter
             {
                 objMethods.checkIfMinimumSpaceAvailableAtDestination(ObjParams.DestinationFolderPath, ((Mail)ObjParams.objGenericMsgItem).Size);
                 if (!MailToMSGConverter.m_ExportFaildDueToDriveFullError)
-                    Export = convertMailToMSG_2(ObjParams, out SavedFilePath, out FileNameChanged, out OriginalPath);
+                    Export = convertMailToMSGUsingAspose(ObjParams, out SavedFilePath, out FileNameChanged, out OriginalPath);
                 MailToMSGConverter.m_ExportFaildDueToDriveFullError = false;
             }
             catch (Exception Ex)
@@ -85,7 +85,7 @@ namespace MSGWriter
             }
             return Export;
         }
-        private bool convertMailToMSG_2(CreateParams ObjParams, out string SavedFilePath, out bool FileNameChanged, out string OriginalPath)
+        private bool convertMailToMSGUsingAspose(CreateParams ObjParams, out string SavedFilePath, out bool FileNameChanged, out string OriginalPath)
         {
             bool Export = false;
             string FilePath = null;
@@ -93,10 +93,7 @@ namespace MSGWriter
             bool PathChanged = false;
             FileNameChanged = false;
             MailMessage mMessage = null;
-            Aspose.Email.Mapi.MapiMessage oMsg = null;
             OriginalPath = null;
-            Aspose.Email.Mapi.MapiProperty ObjProperty = null;
-            System.Text.Encoding encoding = null;
             try
             {
                 bool blnValidate = objMethods.ValidateParameters(ObjParams.DestinationFolderPath, ObjParams.DestinationFileNameWithoutExtension, ObjParams.objGenericMsgItem);
@@ -147,7 +144,7 @@ namespace MSGWriter
                     if (eDriveFullInfo != null)
                         eDriveFullInfo();
                     System.Threading.Thread.Sleep(30000); // Sleep for 30 seconds, allow server or other drive to copy, so free space will be more.
-                    Export = convertMailToMSG_2(ObjParams, out SavedFilePath, out FileNameChanged, out OriginalPath);
+                    Export = convertMailToMSGUsingAspose(ObjParams, out SavedFilePath, out FileNameChanged, out OriginalPath);
                     disrupted = false;
                 }
                 if (disrupted) Export = RetryIfIOError(FilePath, (Mail)ObjParams.objGenericMsgItem, out SavedFilePath);
@@ -171,7 +168,7 @@ namespace MSGWriter
                     }
                     catch (Exception innerEx)
                     {
-                        MessageClass.ObjLogger.Error("MailToMSGConverter->convertMailToMSG_2 :: ", innerEx);
+                        MessageClass.ObjLogger.Error("MailToMSGConverter->convertMailToMSGUsingAspose :: ", innerEx);
                     }
                 }
                 else if (Ex.Message.Contains("System.OutOfMemoryException"))
@@ -192,12 +189,12 @@ namespace MSGWriter
                         }
                         catch (Exception deletionError)
                         { }
-                        MessageClass.ObjLogger.Error("MailToMSGConverter->convertMailToMSG_2 :: ", innerEx);
+                        MessageClass.ObjLogger.Error("MailToMSGConverter->convertMailToMSGUsingAspose :: ", innerEx);
                     }
                 }
                 else
                 {
-                    MessageClass.ObjLogger.Error("MailToMSGConverter->convertMailToMSG_2 :: ", Ex);
+                    MessageClass.ObjLogger.Error("MailToMSGConverter->convertMailToMSGUsingAspose :: ", Ex);
                     MessageClass.ObjLogger.Error("Stack Strace :: " + Ex.StackTrace);
                 }
             }
@@ -254,7 +251,7 @@ namespace MSGWriter
         }
         private void SetProperties(ref Aspose.Email.MailMessage mailMsg, GenericMessageItem genericMessageItem)
         {
-            string[] TOArray = { ";" };
+            string[] AddressSeparators = { ";" };
             try
             {
                 try
@@ -263,7 +260,7 @@ namespace MSGWriter
 
                     if (!string.IsNullOrEmpty(((Mail)genericMessageItem).To))
                     {
-                        string[] ToArray = (((Mail)genericMessageItem).To).Split(TOArray, StringSplitOptions.RemoveEmptyEntries);
+                        string[] ToArray = (((Mail)genericMessageItem).To).Split(AddressSeparators, StringSplitOptions.RemoveEmptyEntries);
 
                         foreach (string name in ToArray)
                         {
@@ -281,7 +278,7 @@ namespace MSGWriter
 
                     if (!string.IsNullOrEmpty(((Mail)genericMessageItem).CC))
                     {
-                        string[] CCArray = ((Mail)genericMessageItem).CC.Split(TOArray, StringSplitOptions.RemoveEmptyEntries);
+                        string[] CCArray = ((Mail)genericMessageItem).CC.Split(AddressSeparators, StringSplitOptions.RemoveEmptyEntries);
                         foreach (string name in CCArray)
                         {
                             mailMsg.CC.Add(new MailAddress(name, true));
@@ -298,7 +295,7 @@ namespace MSGWriter
 
                     if (!string.IsNullOrEmpty(((Mail)genericMessageItem).BCC))
                     {
-                        string[] BCCArray = ((Mail)genericMessageItem).BCC.Split(TOArray, StringSplitOptions.RemoveEmptyEntries);
+                        string[] BCCArray = ((Mail)genericMessageItem).BCC.Split(AddressSeparators, StringSplitOptions.RemoveEmptyEntries);
                         foreach (string name in BCCArray)
                         {
                             mailMsg.Bcc.Add(new MailAddress(name, true));
@@ -405,13 +402,13 @@ namespace MSGWriter
                 { }
                 #endregion Reply To
                 #region Embedded images
-                if (((GenericMessageItem)(Mail)genericMessageItem).Attachments != null && ((GenericMessageItem)(Mail)genericMessageItem).Attachments.Count > 0)
+                if (genericMessageItem.Attachments != null && genericMessageItem.Attachments.Count > 0)
                 {
-                    for (int i = 0; i < ((GenericMessageItem)(Mail)genericMessageItem).Attachments.Count; i++)
+                    for (int i = 0; i < genericMessageItem.Attachments.Count; i++)
                     {
                         try
                         {
-                            TORTEZA.SysMessagingItems.Attachment attachment = (TORTEZA.SysMessagingItems.Attachment)((GenericMessageItem)(Mail)genericMessageItem).Attachments[i];
+                            TORTEZA.SysMessagingItems.Attachment attachment = (TORTEZA.SysMessagingItems.Attachment)genericMessageItem.Attachments[i];
                             if (attachment.Hidden && (!attachment.IsEmbeded))
                             {
 
