@@ -288,15 +288,15 @@ namespace MailBackup.Model
             p_FactoryClassName = string.Empty;
             p_DllName = string.Empty;
 
-            FileProtection objFilePortection = null;
+            FileProtection objFileProtection = null;
             XmlDocument doc = null;
             XmlNodeList lstNodes = null;
             try
             {
                 if (File.Exists(Constants.WriterXmlFilePath))
                 {
-                    objFilePortection = new FileProtection();
-                    string xmlString = objFilePortection.DecryptXMLFile(Constants.WriterXmlFilePath);                    
+                    objFileProtection = new FileProtection();
+                    string xmlString = objFileProtection.DecryptXMLFile(Constants.WriterXmlFilePath);                    
                     if (!string.IsNullOrEmpty(xmlString))
                     {
                         doc = new XmlDocument();
@@ -327,7 +327,7 @@ namespace MailBackup.Model
             }
             finally
             {
-                objFilePortection = null;
+                objFileProtection = null;
                 doc = null;
                 lstNodes = null;
             }
@@ -562,16 +562,16 @@ namespace MailBackup.Model
 	                        }
                         }
                         RetDestinationFilePath = ShortFolderPath.TrimEnd('\\') + "\\" +  destfilename;
-                        int filepanelength = destfilename.Length;
+                        int fileNameLength = destfilename.Length;
 
                         if (RetDestinationFilePath.Length > 242)
                         {
                             while (RetDestinationFilePath.Length > 242)
                             {
-                                if (filepanelength == 1)
+                                if (fileNameLength == 1)
                                     break;
-                                RetDestinationFilePath = ShortFolderPath.TrimEnd('\\') + "\\" + destfilename.Substring(0, filepanelength - 1);
-                                filepanelength--;
+                                RetDestinationFilePath = ShortFolderPath.TrimEnd('\\') + "\\" + destfilename.Substring(0, fileNameLength - 1);
+                                fileNameLength--;
                             }
                         }
                         RetDestinationFilePath = RetDestinationFilePath + extention;
@@ -768,7 +768,6 @@ namespace MailBackup.Model
             int i = 0;
             string strDestFolderPath = System.IO.Path.GetDirectoryName(f_strSrcFilepath);
             string strNewFilepath = f_strSrcFilepath;
-            string strDestFileName = System.IO.Path.GetFileName(f_strSrcFilepath);
             string Ext = System.IO.Path.GetExtension(f_strSrcFilepath);
 
             try
@@ -789,7 +788,6 @@ namespace MailBackup.Model
             {
                 f_strSrcFilepath = null;
                 Ext = null;
-                strDestFileName = null;
             }
             return strNewFilepath;
         }
@@ -800,7 +798,6 @@ namespace MailBackup.Model
             string strSourcePath;
             string strFileName;
             ExportFileInfo OrigDestFileInfo;
-            Exception en;
             try
             {
                 p_ObjMail.m_strFolderPath = RemoveInvalidChar(p_ObjMail.m_strFolderPath.Trim('\\').Replace(':', '_'));
@@ -850,8 +847,7 @@ namespace MailBackup.Model
                 }
                 catch (Exception exp)
                 {
-                    en = exp;
-                    MessageConst.m_ExceptionLogger.LogError("WritingManager", "ConvertMailToEml", en);
+                    MessageConst.m_ExceptionLogger.LogError("WritingManager", "ConvertMailToEml", exp);
                 }
 
                 try
@@ -874,8 +870,7 @@ namespace MailBackup.Model
                         }
                         catch (Exception exp)
                         {
-                            en = exp;
-                            if (en.Message.Contains("There is not enough space on the disk") || en.Message.Contains("No space left on device") || en.Message.Contains("Disk full"))
+                            if (exp.Message.Contains("There is not enough space on the disk") || exp.Message.Contains("No space left on device") || exp.Message.Contains("Disk full"))
                             {
                                 // Mono's move to another drive leaves the part it copied behind
                                 File.Delete(strDestPath);
@@ -888,16 +883,14 @@ namespace MailBackup.Model
                 }
                 catch (Exception exp)
                 {
-                    en = exp;
-                    MessageConst.m_ExceptionLogger.LogError("WritingManager", "ConvertMailToEml", en);
+                    MessageConst.m_ExceptionLogger.LogError("WritingManager", "ConvertMailToEml", exp);
                 }
                 if (null != onItemFound)
                     onItemFound(Constants.m_MailCount);
             }
             catch (Exception exp)
             {
-                en = exp;
-                MessageConst.m_ExceptionLogger.LogError("WritingManager", "ConvertMailToEml", en);
+                MessageConst.m_ExceptionLogger.LogError("WritingManager", "ConvertMailToEml", exp);
             }
         }
 
@@ -939,8 +932,7 @@ namespace MailBackup.Model
         {
             string strText = "RemoveInvalidChar";
             string strOut = "";
-            char chrInvalidChar;
-            try
+                try
             {
                 string[] arr = strString.Split('\\');
                 for (int i = 0; i < arr.Length; i++)
@@ -949,8 +941,7 @@ namespace MailBackup.Model
                     {
                         foreach (char chr in Path.GetInvalidFileNameChars())
                         {
-                            chrInvalidChar = chr;
-                            arr[i] = arr[i].Replace(chrInvalidChar, '_');
+                            arr[i] = arr[i].Replace(chr, '_');
                         }
                         strOut = strOut + "\\" + arr[i];
                     }
