@@ -50,18 +50,6 @@ namespace MailBackup.Presenter
         [MethodImpl(MethodImplOptions.NoInlining)]
         internal SysFrmLoginInfoPresenter(Navigator p_ObjNavigator, Manager p_ObjManager, SysFrmLoginInfo p_ObjLoginInfoView, ViewDTO p_ObjViewDTO)
         {
-            this.m_ObjNavigator = null;
-            this.m_ObjManager = null;
-            this.m_ObjViewDTO = null;
-            this.m_ObjLoginInfoView = null;
-            this.m_HTFolderID = null;
-            this.invalid = false;
-            this.m_TokenResponsePath = null;
-            this.m_SqlLiteDataBase = null;
-            this.m_hostName = null;
-            this.m_Proceed = false;
-            this.MAX_ATTEMP_TO_AUTHENTICATE_CLIENT = 3;
-            this.m_ManResetEve = null;
             this.m_ObjNavigator = p_ObjNavigator;
             this.m_ObjManager = p_ObjManager;
             this.m_ObjLoginInfoView = p_ObjLoginInfoView;
@@ -564,8 +552,8 @@ namespace MailBackup.Presenter
                             l_LoginParams.command = "$ LOGIN " + p_strUserName + " " + "\"" + p_strPass.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"" + "\r\n";
                             l_LoginParams.ssl = l_objSslStream;
                             l_LoginParams.bAppendDataTofile = false;
-                            string PutString = receiveResponse(l_LoginParams, l_objTCPClient);
-                            l_LoginBool = chkForSuccessfulResponse(PutString);
+                            string l_LoginResponse = receiveResponse(l_LoginParams, l_objTCPClient);
+                            l_LoginBool = chkForSuccessfulResponse(l_LoginResponse);
                             if (!l_LoginBool)
                             {
                                 MessageConst.m_ExceptionLogger.LogInformation("SysFrmLoginInfoPresenter CheckForAuthentication Login Failed ");
@@ -701,7 +689,7 @@ namespace MailBackup.Presenter
             string replyString = null;
             int bytesReceived = -1;
             int sMax = 0;
-            StringBuilder PutContent = new StringBuilder();
+            StringBuilder l_ResponseContent = new StringBuilder();
             try
             {
                 InternetConnectionCheck();
@@ -722,7 +710,7 @@ namespace MailBackup.Presenter
                     if (bytesReceived > 0)
                     {
                         replyString = System.Text.Encoding.ASCII.GetString(l_arrDataBytes, 0, bytesReceived);
-                        PutContent.Append(replyString);
+                        l_ResponseContent.Append(replyString);
 
                         if (replyString.Contains("$ OK ") || (param.command.Equals("$ LIST \"\" \"*\"\r\n") && (replyString.Contains("$ OK LIST completed") || replyString.Contains("OK LIST completed\r\n"))))
                         {
@@ -748,7 +736,7 @@ namespace MailBackup.Presenter
                     }
                     Array.Clear(l_arrDataBytes, 0, l_arrDataBytes.Length);
                 }
-                param.DownloadingString = PutContent.ToString();
+                param.DownloadingString = l_ResponseContent.ToString();
             }
             catch (Exception p_ex)
             {
@@ -759,7 +747,7 @@ namespace MailBackup.Presenter
             }
             finally
             {
-                PutContent = null;
+                l_ResponseContent = null;
                 l_arrDataBytes = null;
                 replyString = null;
             }
@@ -804,10 +792,10 @@ namespace MailBackup.Presenter
             try
             {
                 m_SqlLiteDataBase.ExecuteQuery(m_SqlLiteDataBase.m_CreateHistoryTable, m_SqlLiteDataBase.m_oSQLiteConnection);
-                List<History> List = m_SqlLiteDataBase.GetRecentHistory("select * from History where Username ='" + p_Username.ToLower().Replace("'", "''") + "'");
-                if (List.Count > 0)
+                List<History> l_HistoryList = m_SqlLiteDataBase.GetRecentHistory("select * from History where Username ='" + p_Username.ToLower().Replace("'", "''") + "'");
+                if (l_HistoryList.Count > 0)
                 {
-                    p_ViewDto.m_HistoryDto = List;
+                    p_ViewDto.m_HistoryDto = l_HistoryList;
                     m_ObjNavigator.NavigateToView(ViewNames.SysFrmBackupHistory, m_ObjManager);
                     return true;
                 }
@@ -847,7 +835,7 @@ namespace MailBackup.Presenter
     {
         try
         {
-            System.Net.IPHostEntry OIpHos = System.Net.Dns.GetHostEntry("www.google.com");
+            System.Net.Dns.GetHostEntry("www.google.com");
             return true;
         }
         catch (Exception p_Exception)
@@ -1000,13 +988,13 @@ namespace MailBackup.Presenter
         try
         {
             m_SqlLiteDataBase = SqlLiteDataBase.GetInstance();
-            String F = Path.GetDirectoryName(Application.ExecutablePath) + "\\SqlDataBase.db";
+            String l_strDatabasePath = Path.GetDirectoryName(Application.ExecutablePath) + "\\SqlDataBase.db";
             bool l_FileExists = false;
-            if (File.Exists(F))
+            if (File.Exists(l_strDatabasePath))
             {
                 l_FileExists = true;
             }
-            SQLiteConnection conn = m_SqlLiteDataBase.GetConnection(F);
+            SQLiteConnection conn = m_SqlLiteDataBase.GetConnection(l_strDatabasePath);
             m_SqlLiteDataBase.OpenConnection(conn);
             if (l_FileExists == true)
             {
