@@ -19,7 +19,8 @@ namespace MSGWriter
         MailToMSGConverter m_objConverter = new MailToMSGConverter();
         public event ExportFileNameChanged onExportFileNameChanged;
         public event ExportDriveFull OnExportDriveFull;
-        public bool DiskFullContinue { get; set; }
+        // the converter's disk-full flag: it retries a save on a full drive only while this is true
+        public bool DiskFullContinue { get { return m_objConverter.m_diskFullInfo; } set { m_objConverter.m_diskFullInfo = value; } }
 
         internal MSGFileWriter()
         {

@@ -143,8 +143,11 @@ namespace MSGWriter
                 {
                     if (eDriveFullInfo != null)
                         eDriveFullInfo();
-                    System.Threading.Thread.Sleep(30000); // Sleep for 30 seconds, allow server or other drive to copy, so free space will be more.
-                    Export = convertMailToMSGUsingAspose(ObjParams, out SavedFilePath, out FileNameChanged, out OriginalPath);
+                    if (m_diskFullInfo)
+                    {
+                        System.Threading.Thread.Sleep(30000); // Sleep for 30 seconds, allow server or other drive to copy, so free space will be more.
+                        Export = convertMailToMSGUsingAspose(ObjParams, out SavedFilePath, out FileNameChanged, out OriginalPath);
+                    }
                     disrupted = false;
                 }
                 if (disrupted) Export = RetryIfIOError(FilePath, (Mail)ObjParams.objGenericMsgItem, out SavedFilePath);
@@ -182,7 +185,8 @@ namespace MSGWriter
                     }
                     catch (Exception innerEx)
                     {
-                        mMessage.Dispose();
+                        if (mMessage != null)
+                            mMessage.Dispose();
                         try
                         {
                             File.Delete(FilePath);
@@ -212,6 +216,7 @@ namespace MSGWriter
             try
             {
                 var _mailMessage = Aspose.Email.MailMessage.Load(pGenericMsgItem.m_strEMLFilePath, new Aspose.Email.EmlLoadOptions());
+                SetProperties(ref _mailMessage, pGenericMsgItem);
 
                 for (int loop = 0; loop < 10; loop++)
                 {
@@ -237,6 +242,7 @@ namespace MSGWriter
                         MessageClass.ObjLogger.Error(" StackTrace:: " + Ex.StackTrace);
                      }
                 }
+                _mailMessage.Dispose();
                 if (!Status)
                 {
                     MessageClass.ObjLogger.Error("*** Failed Export : Mail***** " + DestinationFilePath);
@@ -264,7 +270,14 @@ namespace MSGWriter
 
                         foreach (string name in ToArray)
                         {
-                            mailMsg.To.Add(new MailAddress(name, true));
+                            try
+                            {
+                                mailMsg.To.Add(new MailAddress(name, true));
+                            }
+                            catch (Exception Ex)
+                            {
+                                MessageClass.ObjLogger.Error("MailToMSGConverter->SetProperties :: " + name, Ex);
+                            }
                         }
                     }
                     else
@@ -281,7 +294,14 @@ namespace MSGWriter
                         string[] CCArray = ((Mail)genericMessageItem).CC.Split(AddressSeparators, StringSplitOptions.RemoveEmptyEntries);
                         foreach (string name in CCArray)
                         {
-                            mailMsg.CC.Add(new MailAddress(name, true));
+                            try
+                            {
+                                mailMsg.CC.Add(new MailAddress(name, true));
+                            }
+                            catch (Exception Ex)
+                            {
+                                MessageClass.ObjLogger.Error("MailToMSGConverter->SetProperties :: " + name, Ex);
+                            }
                         }
                     }
                     else
@@ -298,7 +318,14 @@ namespace MSGWriter
                         string[] BCCArray = ((Mail)genericMessageItem).BCC.Split(AddressSeparators, StringSplitOptions.RemoveEmptyEntries);
                         foreach (string name in BCCArray)
                         {
-                            mailMsg.Bcc.Add(new MailAddress(name, true));
+                            try
+                            {
+                                mailMsg.Bcc.Add(new MailAddress(name, true));
+                            }
+                            catch (Exception Ex)
+                            {
+                                MessageClass.ObjLogger.Error("MailToMSGConverter->SetProperties :: " + name, Ex);
+                            }
                         }
                     }
                     else

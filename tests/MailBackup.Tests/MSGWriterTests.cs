@@ -48,6 +48,8 @@ namespace MailBackup.Tests
             IWriter l_objWriter = NewWriter();
             Mail l_objMail = NewMail("Plain", false);
             l_objMail.TransportMessageHeader = "Subject: Plain\r\nIn-Reply-To: <1@example.com>\r\nReply-To: Dave <dave@example.com>";
+            // a name holding the separator splits into pieces that are no address; the recipients after it stay
+            l_objMail.To = "Bob <bob@example.com>;\"Smith; Ann\" <ann@example.com>;Eve <eve@example.com>";
             Assert.True(l_objWriter.AddItem(new Folder(), Params(l_objMail, m_strDir)));
             Assert.True(l_objWriter.AddItem(new Folder(), Params(NewMail("Html", true), m_strDir)));
             using (Storage.Message l_objPlain = new Storage.Message(Path.Combine(m_strDir, "Plain.msg")))
@@ -55,7 +57,7 @@ namespace MailBackup.Tests
             {
                 Assert.Equal("Plain", l_objPlain.Subject);
                 Assert.Equal("alice@example.com", l_objPlain.Sender.Email);
-                Assert.Equal(new[] { "bob@example.com", "carol@example.com" }, l_objPlain.Recipients.Select(r => r.Email));
+                Assert.Equal(new[] { "bob@example.com", "eve@example.com", "carol@example.com" }, l_objPlain.Recipients.Select(r => r.Email));
                 Assert.Contains("Hello", l_objPlain.BodyText);
                 Assert.Equal("dave@example.com", l_objPlain.GetMapiProperty("0050"));
                 Assert.Contains("<p>Hello</p>", l_objHtml.BodyHtml);

@@ -247,6 +247,21 @@ namespace MailBackup.Tests
                 string l_strDest = Backup(ExportType.MSG);
                 Assert.Equal(4, Directory.GetFiles(Path.Combine(l_strDest, User, "INBOX"), "*.msg").Length);
                 Assert.Single(Directory.GetFiles(Path.Combine(l_strDest, User, "Work"), "*.msg"));
+                // a drive with room for one more file only: the save fails as disk full, No stops the run
+                string l_strFull = Path.Combine(Path.GetTempPath(), "inodes-" + Guid.NewGuid().ToString("N"));
+                Directory.CreateDirectory(l_strFull);
+                Process.Start("mount", "-t tmpfs -o size=64m,nr_inodes=4 tmpfs " + l_strFull).WaitForExit();
+                try
+                {
+                    Navigator l_objNavigator = Start();
+                    Sql("delete from History");
+                    Login(l_objNavigator, User, Password);
+                    Assert.Equal("Backup stopped: 1 mails.", RunBackup(l_objNavigator, ExportType.MSG, l_strFull));
+                }
+                finally
+                {
+                    Process.Start("umount", "-l " + l_strFull).WaitForExit();
+                }
             });
         }
 
