@@ -31,6 +31,20 @@ namespace Chilkat
             }
         }
 
+        public bool Disconnect()
+        {
+            try
+            {
+                m_objClient.Disconnect(true);
+                return true;
+            }
+            catch (Exception p_Exception)
+            {
+                LastResponse = p_Exception.Message;
+                return false;
+            }
+        }
+
         public bool Login(string p_strUser, string p_strPassword)
         {
             try

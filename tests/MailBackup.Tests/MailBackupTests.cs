@@ -5,6 +5,7 @@ using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Net;
+using System.Net.NetworkInformation;
 using System.Net.Security;
 using System.Net.Sockets;
 using System.Security.Cryptography;
@@ -51,6 +52,12 @@ namespace MailBackup.Tests
             return l_objView.lblInvalidCredentials.Text;
         }
 
+        // the program has no connection to the IMAP server left open
+        static bool ImapConnectionsClosed()
+        {
+            return !IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpConnections().Any(c => c.RemoteEndPoint.Port == int.Parse(AppSettings.PortNumber) && c.State == TcpState.Established);
+        }
+
         static void Sql(string p_strQuery)
         {
             SqlLiteDataBase l_objDataBase = SqlLiteDataBase.GetInstance();
@@ -81,6 +88,12 @@ namespace MailBackup.Tests
                     l_objView.cmbLanguage.SelectedItem = "Deutsch";
                     Assert.Equal("Benutzername:", l_objView.Lbl_UserNameText);
                     Assert.Contains("<add key=\"AppLanguage\" value=\"de-De\" />", File.ReadAllText(AppDomain.CurrentDomain.SetupInformation.ConfigurationFile));
+                    // the installer's marker file picks the language at the next start
+                    l_objView.cmbLanguage.SelectedItem = "English";
+                    File.WriteAllText(Path.GetDirectoryName(typeof(Navigator).Assembly.Location) + "/gr.txt", "");
+                    l_objView = View<SysFrmLoginInfo>(Start());
+                    Assert.True(l_objView.labelX_Ger.Visible);
+                    Assert.Equal("Klick hier", l_objView.lnkLbl_auth.Text);
                 }
                 finally
                 {
@@ -99,10 +112,21 @@ namespace MailBackup.Tests
                 Assert.Equal("Invalid user name.", Login(l_objNavigator, "us er@gmail.com", Password));
                 Assert.Equal(Common.Common.MESSAGE_NOT_SUPPORTED_DOMAIN, Login(l_objNavigator, "user@yahoo.com", Password));
                 Assert.Equal(Common.Common.MESSAGE_INVALID_CREDENTIALS, Login(l_objNavigator, User, "wrong"));
+                Gui.WaitFor(ImapConnectionsClosed, 5);
                 string l_strPort = AppSettings.PortNumber;
                 AppSettings.PortNumber = "1";
                 try { Assert.Equal(Common.Common.MESSAGE_UNABLE_TO_CONNECT, Login(l_objNavigator, User, Password)); }
                 finally { AppSettings.PortNumber = l_strPort; }
+                // a server that fails the TLS handshake: the cause is logged
+                log4net.Appender.MemoryAppender l_objLog = new log4net.Appender.MemoryAppender();
+                log4net.Config.BasicConfigurator.Configure(l_objLog);
+                TcpListener l_objPlain = new TcpListener(IPAddress.Loopback, 0);
+                l_objPlain.Start();
+                ThreadPool.QueueUserWorkItem(delegate { l_objPlain.AcceptTcpClient().Close(); });
+                AppSettings.PortNumber = ((IPEndPoint)l_objPlain.LocalEndpoint).Port.ToString();
+                try { Assert.Equal(Common.Common.MESSAGE_UNABLE_TO_CONNECT, Login(l_objNavigator, User, Password)); }
+                finally { AppSettings.PortNumber = l_strPort; l_objPlain.Stop(); }
+                Assert.Contains(l_objLog.GetEvents(), e => e.RenderedMessage.Contains("AuthenticateASClient"));
                 // a server that closes the connection after the greeting
                 string l_strPfx = Path.GetTempFileName();
                 Process.Start("openssl", "pkcs12 -export -keypbe PBE-SHA1-3DES -certpbe PBE-SHA1-3DES -macalg sha1 -passout pass: -in /tmp/mailbackup-imap/server.crt -inkey /tmp/mailbackup-imap/server.key -out " + l_strPfx).WaitForExit();
@@ -192,6 +216,7 @@ namespace MailBackup.Tests
                 {
                     Navigator l_objNavigator = Start();
                     Assert.Equal(Common.Common.MESSAGE_INVALID_CREDENTIALS, Login(l_objNavigator, User, "wrong"));
+                    Gui.WaitFor(ImapConnectionsClosed, 5);
                     Assert.Equal("", Login(l_objNavigator, User, Password));
                     Assert.Null(View<SysFrmLoginInfo>(l_objNavigator));
                 }
@@ -351,6 +376,10 @@ namespace MailBackup.Tests
                 Assert.StartsWith("Backup failed", RunBackup(l_objNavigator, ExportType.PST, l_strDest));
                 using (ZipArchive l_objPst = new ZipArchive(File.OpenRead(Path.Combine(l_strDest, User, User + ".pst"))))
                     Assert.Equal(7, l_objPst.Entries.Count);
+                // a password changed on the server since login fails the run and leaves no connection open
+                l_objNavigator.m_ObjViewDTO.m_ObjSysFrmLoginInfoDTO.m_strPassword = "changed";
+                Assert.StartsWith("Backup failed", RunBackup(l_objNavigator, ExportType.PST, l_strDest));
+                Gui.WaitFor(ImapConnectionsClosed, 5);
             });
         }
     }

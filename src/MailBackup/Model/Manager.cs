@@ -133,8 +133,16 @@ namespace MailBackup.Model
         private ImapClient Connect(ViewDTO p_ObjViewDTO)
         {
             ImapClient l_objClient = new ImapClient();
-            l_objClient.Connect(AppSettings.ImapServerName, Convert.ToInt32(AppSettings.PortNumber), SecureSocketOptions.SslOnConnect);
-            l_objClient.Authenticate(p_ObjViewDTO.m_ObjSysFrmLoginInfoDTO.m_strUserName, p_ObjViewDTO.m_ObjSysFrmLoginInfoDTO.m_strPassword);
+            try
+            {
+                l_objClient.Connect(AppSettings.ImapServerName, Convert.ToInt32(AppSettings.PortNumber), SecureSocketOptions.SslOnConnect);
+                l_objClient.Authenticate(p_ObjViewDTO.m_ObjSysFrmLoginInfoDTO.m_strUserName, p_ObjViewDTO.m_ObjSysFrmLoginInfoDTO.m_strPassword);
+            }
+            catch
+            {
+                l_objClient.Dispose();
+                throw;
+            }
             return l_objClient;
         }
     }

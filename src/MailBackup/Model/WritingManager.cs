@@ -122,14 +122,14 @@ namespace MailBackup.Model
                         GetClassNameFromWriterXMLFile(Constants.WriterName.PSTWriter, out strClassname, out strDllName);
                         strWriterDLLFullPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "\\" + strDllName;
                         objWriter = (IWriter)CreateWriterObject(p_ExportType, strWriterDLLFullPath, p_strDestPath);
-                        objWriter.onExportFileNameChanged += new ExportFileNameChanged(Writer_onExportFileNameChanged);
-                        objWriter.OnExportDriveFull += new ExportDriveFull(f_objWriter_OnExportDriveFull);
                         if (objWriter == null)
                         {
                             MessageConst.m_ExceptionLogger.LogError("WritingManager", "CreateBackupFile", "Writer Object Unable To Initialsise...\n" + strWriterDLLFullPath);
                         }
                         else
                         {
+                            objWriter.onExportFileNameChanged += new ExportFileNameChanged(Writer_onExportFileNameChanged);
+                            objWriter.OnExportDriveFull += new ExportDriveFull(f_objWriter_OnExportDriveFull);
                             this.m_objWriter = objWriter;
                         }
                         break;
@@ -160,18 +160,19 @@ namespace MailBackup.Model
                         GetClassNameFromWriterXMLFile(Constants.WriterName.PAWWrite, out strClassname, out strDllName);
                         strWriterDLLFullPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "\\PAW.dll";
                         objWriter = (IWriter)CreateWriterObject(p_ExportType, strWriterDLLFullPath, p_strDestPath);
-                        objWriter.OnExportDriveFull += new ExportDriveFull(f_objWriter_OnExportDriveFull);
-                        objWriter.onExportFileNameChanged += new ExportFileNameChanged(Writer_onExportFileNameChanged);
                         if (objWriter == null)
                         {
                             MessageConst.m_ExceptionLogger.LogError("WritingManager", "CreateBackupFile", "Writer Object Unable To Initialsise...\n" + strWriterDLLFullPath);
                         }
                         else
                         {
+                            objWriter.OnExportDriveFull += new ExportDriveFull(f_objWriter_OnExportDriveFull);
+                            objWriter.onExportFileNameChanged += new ExportFileNameChanged(Writer_onExportFileNameChanged);
                             this.m_objWriter = objWriter;
                         }
                         break;
                 }
+                retVal = null != this.m_objWriter;
             }
             catch (Exception exp)
             {
@@ -374,7 +375,7 @@ namespace MailBackup.Model
 
                 if (!File.Exists(p_strDLLFullPathToLoad))
                 {
-                    return false;
+                    return null;
                 }
 
                 MyAssembly = Assembly.LoadFrom(p_strDLLFullPathToLoad);

@@ -519,6 +519,8 @@ namespace MailBackup.Presenter
             bool l_LoginBool = false;
             bool l_IsUserEmailIDValid = false;
             ReceiveResponseParams l_LoginParams = null;
+            TcpClient l_objTCPClient = null;
+            SslStream l_objSslStream = null;
             try
             {
                 if (p_strUserName != null && p_strPass != null)
@@ -533,9 +535,9 @@ namespace MailBackup.Presenter
                             l_strHost = "imappro.zoho.com";
 
                         int l_intPort = Convert.ToInt32(AppSettings.PortNumber);
-                        TcpClient l_objTCPClient = new TcpClient(l_strHost, l_intPort);
+                        l_objTCPClient = new TcpClient(l_strHost, l_intPort);
                         m_hostName = l_strHost;
-                        SslStream l_objSslStream = new SslStream(l_objTCPClient.GetStream());
+                        l_objSslStream = new SslStream(l_objTCPClient.GetStream());
                         l_objSslStream.ReadTimeout = 120000; // 2MINS
                         l_ResultBool = AuthenticateAndLogin(ref l_objSslStream);
                         if (l_ResultBool)
@@ -591,6 +593,13 @@ namespace MailBackup.Presenter
             {
                 MessageConst.m_ExceptionLogger.LogError("SysFrmLoginInfoPresenter", "CheckForAuthentication", p_Exception);
                 m_ObjLoginInfoView.ShowLoginError(Common.Common.MESSAGE_UNABLE_TO_CONNECT);
+            }
+            finally
+            {
+                if (null != l_objSslStream)
+                    l_objSslStream.Close();
+                if (null != l_objTCPClient)
+                    l_objTCPClient.Close();
             }
             return l_LoginBool;
         }
@@ -774,8 +783,9 @@ namespace MailBackup.Presenter
                     bResult = true;
                 }
             }
-            catch (Exception)
+            catch (Exception p_ex)
             {
+                MessageConst.m_ExceptionLogger.LogError("SysFrmLoginInfoPresenter", "AuthenticateASClient", p_ex);
             }
             return bResult;
         }
@@ -975,6 +985,8 @@ namespace MailBackup.Presenter
         }
         finally
         {
+            if (imap != null)
+                imap.Disconnect();
             imap = null;
         }
         return l_bConnect;
@@ -1064,7 +1076,7 @@ namespace MailBackup.Presenter
             }
             else if (File.Exists(l_StrCurrDir + "\\gr.txt"))
             {
-                AppSettings.AppLanguage = "de-de";
+                AppSettings.AppLanguage = "de-De";
                 File.Delete(l_StrCurrDir + "\\gr.txt");
             }
             else if (File.Exists(l_StrCurrDir + "\\ja.txt"))
@@ -1074,12 +1086,12 @@ namespace MailBackup.Presenter
             }
             else if (File.Exists(l_StrCurrDir + "\\pt.txt"))
             {
-                AppSettings.AppLanguage = "pt-pt";
+                AppSettings.AppLanguage = "pt-PT";
                 File.Delete(l_StrCurrDir + "\\pt.txt");
             }
             else if (File.Exists(l_StrCurrDir + "\\sp.txt"))
             {
-                AppSettings.AppLanguage = "es-es";
+                AppSettings.AppLanguage = "es-ES";
                 File.Delete(l_StrCurrDir + "\\sp.txt");
             }
             else if (File.Exists(l_StrCurrDir + "\\fr.txt"))
