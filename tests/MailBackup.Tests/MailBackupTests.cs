@@ -282,6 +282,9 @@ namespace MailBackup.Tests
                     Sql("delete from History");
                     Login(l_objNavigator, User, Password);
                     Assert.Equal("Backup stopped: 1 mails.", RunBackup(l_objNavigator, ExportType.MSG, l_strFull));
+                    // the next run on the same view shows nothing of the stopped one
+                    Assert.Equal("Backup finished: 5 mails.", RunBackup(l_objNavigator, ExportType.MSG, l_strFull + "-next"));
+                    Assert.Equal("", View<SysFrmBackupOption>(l_objNavigator).lblInfo.Text);
                 }
                 finally
                 {

@@ -54,6 +54,7 @@ namespace MailBackup.View
                 if (string.IsNullOrEmpty(txtDestination.Text) || m_objBackupWorker.IsBusy)
                     return;
                 btnStart.Enabled = false;
+                lblInfo.Text = string.Empty;
                 m_objBackupWorker.RunWorkerAsync(cmbExportType.SelectedItem);
             };
             Controls.AddRange(new Control[] { cmbExportType, txtDestination, btnBrowse, btnStart, lblCount, lblInfo });
